@@ -7,8 +7,8 @@ using Microsoft.Web.WebView2.Core;
 namespace MiroNo.RhinoPlugin;
 
 /// <summary>
-/// Base URL is fixed at type initialization; ResolveApiBaseUrl currently always returns the
-/// default.
+/// Base URLs are fixed at type initialization; in debug mode, api-base-url.txt and
+/// auth-base-url.txt in the app data folder can point them at a test server.
 /// </summary>
 public static class AiConfig
 {
@@ -18,5 +18,13 @@ public static class AiConfig
 
     public const string UserEmail = "anonymous@plugin-user.example";
 
-    private static string ResolveApiBaseUrl() => DefaultApiBaseUrl;
+    /// <summary>
+    /// Base of the sign-in service: the Firebase hosts hang from it ("https://" + host + path),
+    /// or, with an override, the emulator's layout (base + host + path).
+    /// </summary>
+    public static string AuthBaseUrl { get; } =
+        UpdateService.DebugUrlOverride("auth-base-url.txt") is { } url ? url.TrimEnd('/') + "/" : "https://";
+
+    private static string ResolveApiBaseUrl() =>
+        UpdateService.DebugUrlOverride("api-base-url.txt")?.TrimEnd('/') ?? DefaultApiBaseUrl;
 }

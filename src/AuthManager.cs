@@ -26,7 +26,7 @@ namespace MiroNo.RhinoPlugin;
 /// </summary>
 public static class AuthManager
 {
-    private const string FirebaseApiKey = "YOUR_FIREBASE_API_KEY";
+    internal const string FirebaseApiKey = "YOUR_FIREBASE_API_KEY";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     /// <summary>
@@ -166,7 +166,7 @@ public static class AuthManager
             if (_refreshToken == null) return null;
 
             using var form = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("grant_type", "refresh_token"), new KeyValuePair<string, string>("refresh_token", _refreshToken) });
-            HttpResponseMessage resp = await Http.PostAsync("https://securetoken.googleapis.com/v1/token?key=" + FirebaseApiKey, form);
+            HttpResponseMessage resp = await Http.PostAsync(AiConfig.AuthBaseUrl + "securetoken.googleapis.com/v1/token?key=" + FirebaseApiKey, form);
             string json = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
             {

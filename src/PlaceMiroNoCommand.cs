@@ -25,7 +25,7 @@ public sealed class PlaceMiroNoCommand : Command
         {
             // Without a ready viewer, nothing is pushed here; showing the panel is the whole
             // effect of the command.
-            PlaceFlow.PushSplashState(panel, doc, takeCurrentSelection: true);
+            PlaceFlow.PushSplashState(panel, doc, reveal: true);
         }
         return Result.Success;
     }

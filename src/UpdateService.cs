@@ -71,7 +71,7 @@ namespace MiroNo.RhinoPlugin
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
 
         // Read once, when the class is initialized.
-        private static readonly bool DebugMode = File.Exists(PluginPaths.DebugFlagFile);
+        internal static readonly bool DebugMode = File.Exists(PluginPaths.DebugFlagFile);
 
         private static readonly object Gate = new object();
 
@@ -297,20 +297,25 @@ namespace MiroNo.RhinoPlugin
         /// Where to check. Normally the public manifest host; in debug mode a
         /// test URL can be written to update-manifest-url.txt in the app data folder.
         /// </summary>
-        private static string ResolveManifestUrl()
+        private static string ResolveManifestUrl() => DebugUrlOverride("update-manifest-url.txt") ?? ManifestUrl;
+
+        /// <summary>
+        /// In debug mode, the first line of this file in the app data folder; null otherwise, or
+        /// when that line is not a URL allowed here.
+        /// </summary>
+        internal static string DebugUrlOverride(string fileName)
         {
             if (DebugMode)
             {
-                string overrideFile = Path.Combine(AppDataDir, "update-manifest-url.txt");
-                string url = ReadFirstLine(overrideFile);
+                string url = ReadFirstLine(Path.Combine(AppDataDir, fileName));
 
                 // The debug URL must be https or a local http address; anything else falls back to
-                // the public manifest.
+                // the default.
                 if (url != null && (url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || IsLocalHttp(url)))
                     return url;
             }
 
-            return ManifestUrl;
+            return null;
         }
 
         // ----------------------------------------------------------- reply building
