@@ -37,6 +37,8 @@ internal static class IonUploader
             Key = location.Prefix + Path.GetFileName(filePath),
             FilePath = filePath,
             ContentType = "model/gltf-binary",
+            // The body is signed whole rather than in aws-chunked pieces, which s3rver would store as they are.
+            UseChunkEncoding = false,
         };
         request.StreamTransferProgress += (_, e) =>
             progress.Report(e.TotalBytes > 0 ? (double)e.TransferredBytes / e.TotalBytes : 0);
