@@ -8,13 +8,19 @@ namespace MiroNo.RhinoPlugin.Tests;
 /// <summary>Sign-in through the loopback listener and token refresh, against the backend stand-in, in this process.</summary>
 public class SignInTests
 {
+    /// <summary>Starts sign-in and returns it with the URL it opened in the tests' browser.</summary>
+    static async Task<(Task<string> SignIn, string Url)> StartSignInAsync()
+    {
+        var skip = File.Exists(Stage.Opened) ? File.ReadAllLines(Stage.Opened).Length : 0;
+        var signIn = AuthManager.SignInAsync();
+        return (signIn, await Stage.OpenedUrlAsync(Stage.Opened, skip));
+    }
+
     [Fact]
     public async Task Sign_in_takes_the_callback_with_the_right_state_and_tokens_then_refreshes_the_id_token()
     {
         var backend = Backend.Shared;
-        var skip = File.Exists(Stage.Opened) ? File.ReadAllLines(Stage.Opened).Length : 0;
-        var signIn = AuthManager.SignInAsync();
-        var url = await Stage.OpenedUrlAsync(Stage.Opened, skip);
+        var (signIn, url) = await StartSignInAsync();
         using var http = new HttpClient();
         var page = await http.GetStringAsync(url);
         Assert.Contains("Sign in to MiroNo for Rhino", page);
@@ -47,9 +53,7 @@ public class SignInTests
     public async Task An_unknown_refresh_token_ends_the_sign_in_and_backend_calls_then_ask_to_sign_in()
     {
         var backend = Backend.Shared;
-        var skip = File.Exists(Stage.Opened) ? File.ReadAllLines(Stage.Opened).Length : 0;
-        var signIn = AuthManager.SignInAsync();
-        var url = await Stage.OpenedUrlAsync(Stage.Opened, skip);
+        var (signIn, url) = await StartSignInAsync();
         await Stage.PostCallbackAsync(url, new() { ["state"] = Stage.StateOf(url), ["idToken"] = await backend.IdTokenAsync("u11@example.com"), ["refreshToken"] = "forgotten", ["email"] = "u11@example.com" });
         await signIn;
 

@@ -64,15 +64,7 @@ public class BridgeTests
     [Fact]
     public void Place_sets_the_pose_that_camera_sync_maps_with()
     {
-        var key = RhinoHost.Sample.ToLowerInvariant();
-        using var host = new RhinoHost(RhinoHost.Sample, prepare: h =>
-        {
-            Directory.CreateDirectory(h.AppData);
-            File.WriteAllText(Path.Combine(h.AppData, "assets.json"), JsonSerializer.Serialize(new
-            {
-                Projects = new Dictionary<string, object[]> { [key] = new object[] { new { Name = "Placed", AssetId = 5, HeadingDeg = 90.0, BasePointM = new[] { 1.0, 2, 0 } } } },
-            }));
-        });
+        using var host = new RhinoHost(RhinoHost.Sample, history: new object[] { new { Name = "Placed", AssetId = 5, HeadingDeg = 90.0, BasePointM = new[] { 1.0, 2, 0 } } });
         host.Send("MiroNo").Event("splash");
         host.Send("MiroNoSyncView");
         var before = host.Event("camera");

@@ -17,20 +17,10 @@ public class CommandTests
     public void MiroNo_opens_the_panel_which_pushes_the_documents_splash_state()
     {
         var key = RhinoHost.Sample.ToLowerInvariant();
-        using var host = new RhinoHost(RhinoHost.Sample, prepare: h =>
+        using var host = new RhinoHost(RhinoHost.Sample, history: new object[]
         {
-            Directory.CreateDirectory(h.AppData);
-            File.WriteAllText(Path.Combine(h.AppData, "assets.json"), JsonSerializer.Serialize(new
-            {
-                Projects = new Dictionary<string, object[]>
-                {
-                    [key] = new object[]
-                    {
-                        new { Name = "Old", AssetId = 7, UploadedUtc = "2026-01-01T00:00:00Z" },
-                        new { Name = "New", AssetId = 8, UploadedUtc = "2026-02-01T00:00:00Z" },
-                    },
-                },
-            }));
+            new { Name = "Old", AssetId = 7, UploadedUtc = "2026-01-01T00:00:00Z" },
+            new { Name = "New", AssetId = 8, UploadedUtc = "2026-02-01T00:00:00Z" },
         });
         host.Send("MiroNo");
         var splash = host.Event("splash");
