@@ -44,7 +44,10 @@ var http = new HttpClient();
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls(baseUrl);
+// The login page, served by the plug-in's loopback listener, calls the sign-in routes from another origin.
+builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
 var app = builder.Build();
+app.UseCors();
 app.Lifetime.ApplicationStopping.Register(() => { try { s3.Kill(true); } catch { } });
 app.UseStaticFiles(new StaticFileOptions
 {
@@ -320,7 +323,8 @@ Process StartS3rver(string folder, int s3port)
 
 Console.CancelKeyPress += (_, _) => { try { s3.Kill(true); } catch { } };
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"backend listening on {baseUrl} (s3rver on {s3Url}, static files from {staticDir})"));
-app.Run();
+try { app.Run(); }
+finally { try { s3.Kill(true); } catch { } }
 
 sealed class Asset(long id, string email, string name, string prefix, double[] coordinates, long declaredBytes, string sourceType)
 {
