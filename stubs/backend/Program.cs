@@ -29,6 +29,9 @@ var baseUrl = $"http://127.0.0.1:{port}";
 var s3Url = $"http://127.0.0.1:{s3Port}";
 const string Bucket = "ion-uploads";
 Directory.CreateDirectory(staticDir);
+// State lasts while the server runs: uploads and published models of an earlier run are dropped.
+foreach (var old in new[] { "s3", "published" })
+    if (Directory.Exists(Path.Combine(dataDir, old))) Directory.Delete(Path.Combine(dataDir, old), true);
 Directory.CreateDirectory(Path.Combine(dataDir, "published"));
 
 var s3 = StartS3rver(Path.Combine(dataDir, "s3"), s3Port);
