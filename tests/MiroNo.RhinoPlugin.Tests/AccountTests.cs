@@ -26,9 +26,7 @@ public class SignInTests
         Assert.Contains("Sign in to MiroNo for Rhino", page);
         Assert.Contains($"\"{backend.Url}/identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key=", page);
 
-        var tokens = JsonDocument.Parse(await (await http.PostAsync(backend.Url + "/identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key=k",
-            JsonContent(new { email = "u10@example.com", password = Backend.Password }))).Content.ReadAsStringAsync()).RootElement;
-        string idToken = tokens.GetProperty("idToken").GetString()!, refreshToken = tokens.GetProperty("refreshToken").GetString()!;
+        var (idToken, refreshToken) = await backend.SignInAsync("u10@example.com");
 
         var wrongState = await Stage.PostCallbackAsync(url, new() { ["state"] = "0000", ["idToken"] = idToken, ["refreshToken"] = refreshToken, ["email"] = "u10@example.com" });
         Assert.Equal(HttpStatusCode.BadRequest, wrongState.StatusCode);
@@ -64,8 +62,6 @@ public class SignInTests
         var signedOut = await Assert.ThrowsAsync<InvalidOperationException>(() => BackendClient.ListModelsAsync(default));
         Assert.Equal("Sign in to your MiroNo account first.", signedOut.Message);
     }
-
-    internal static StringContent JsonContent(object body) => new(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
 }
 
 /// <summary>The update ops against a manifest and installer served by the backend stand-in, in this process.</summary>
