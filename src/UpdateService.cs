@@ -1056,7 +1056,7 @@ namespace MiroNo.RhinoPlugin
         private static string VersionOrNull(string value) =>
             value != null && VersionPattern.IsMatch(value) ? value : null;
 
-        private static string Str(JsonElement element, string name)
+        internal static string Str(JsonElement element, string name)
         {
             return element.ValueKind == JsonValueKind.Object
                 && element.TryGetProperty(name, out JsonElement child)

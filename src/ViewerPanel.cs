@@ -97,7 +97,7 @@ public sealed class ViewerPanel : WebView2
             : (long?)null;
         try
         {
-            var result = await DispatchAsync(Str(message, "type") ?? string.Empty, message);
+            var result = await DispatchAsync(UpdateService.Str(message, "type") ?? string.Empty, message);
             Post(new { id, ok = true, result });
         }
         catch (AlreadyPublishedException ex)
@@ -147,7 +147,7 @@ public sealed class ViewerPanel : WebView2
             case "deleteModel":
                 {
                     var assetId = (long)Num(m, "assetId");
-                    await BackendClient.DeleteModelAsync(Str(m, "cloudFrontUrl") ?? string.Empty, assetId, CancellationToken.None);
+                    await BackendClient.DeleteModelAsync(UpdateService.Str(m, "cloudFrontUrl") ?? string.Empty, assetId, CancellationToken.None);
                     AssetStore.Remove(RhinoDocumentContext.ProjectKey(ActiveDocument), assetId);
                     return null;
                 }
@@ -159,7 +159,7 @@ public sealed class ViewerPanel : WebView2
                 return CameraSync.ToggleLive(RhinoDoc.ActiveDoc, this) is { } liveError ? throw new InvalidOperationException(liveError) : CameraSync.IsLive;
             case "saveView":
                 CameraSync.CreateRhinoView(ActiveDocument, Nums(m, "eye"), Nums(m, "dir"), Nums(m, "up"),
-                    CameraSync.VerticalFov(Num(m, "fov"), Num(m, "aspect")), Str(m, "name") ?? string.Empty);
+                    CameraSync.VerticalFov(Num(m, "fov"), Num(m, "aspect")), UpdateService.Str(m, "name") ?? string.Empty);
                 return null;
             default:
                 throw new InvalidOperationException($"Unknown request type '{type}'.");
@@ -193,8 +193,8 @@ public sealed class ViewerPanel : WebView2
         _uploadCts = cts;
         try
         {
-            return await new ExportUploadOrchestrator().RunAsync(doc, key, doc.Path, Str(m, "name") ?? RhinoDocumentContext.DisplayName(doc),
-                lon, lat, height, replaceAssetId, linked, progress, cts.Token, Str(m, "replaceCloudFrontUrl"));
+            return await new ExportUploadOrchestrator().RunAsync(doc, key, doc.Path, UpdateService.Str(m, "name") ?? RhinoDocumentContext.DisplayName(doc),
+                lon, lat, height, replaceAssetId, linked, progress, cts.Token, UpdateService.Str(m, "replaceCloudFrontUrl"));
         }
         finally
         {
@@ -217,8 +217,8 @@ public sealed class ViewerPanel : WebView2
     static async Task<object?> ProjectAsync(JsonElement m)
     {
         var doc = ActiveDocument;
-        var projectId = Str(m, "projectId") ?? string.Empty;
-        switch (Str(m, "op"))
+        var projectId = UpdateService.Str(m, "projectId") ?? string.Empty;
+        switch (UpdateService.Str(m, "op"))
         {
             case "get":
                 return await BackendClient.GetOrCreateProjectAsync(RhinoDocumentContext.ProjectKey(doc), RhinoDocumentContext.DisplayName(doc), CancellationToken.None);
@@ -232,12 +232,9 @@ public sealed class ViewerPanel : WebView2
                 await BackendClient.UpsertProjectModelAsync(projectId, m.GetProperty("model"), CancellationToken.None);
                 return null;
             default:
-                throw new InvalidOperationException($"Unknown project operation '{Str(m, "op")}'.");
+                throw new InvalidOperationException($"Unknown project operation '{UpdateService.Str(m, "op")}'.");
         }
     }
-
-    static string? Str(JsonElement m, string name) =>
-        m.ValueKind == JsonValueKind.Object && m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     static double Num(JsonElement m, string name) =>
         m.ValueKind == JsonValueKind.Object && m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
