@@ -5,7 +5,7 @@ namespace MiroNo.RhinoPlugin;
 
 /// <summary>
 /// MiroNo — shows the viewer panel; when the viewer is already loaded, pushes the
-/// splash state with the current selection.
+/// document's splash state and asks the viewer to reveal it.
 /// </summary>
 public sealed class PlaceMiroNoCommand : Command
 {
