@@ -71,7 +71,7 @@ namespace MiroNo.RhinoPlugin
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
 
         // Read once, when the class is initialized.
-        internal static readonly bool DebugMode = File.Exists(PluginPaths.DebugFlagFile);
+        private static readonly bool DebugMode = File.Exists(PluginPaths.DebugFlagFile);
 
         private static readonly object Gate = new object();
 
@@ -1121,7 +1121,7 @@ namespace MiroNo.RhinoPlugin
             return ex.Message;
         }
 
-        private static void Log(string message)
+        internal static void Log(string message, string source = "UPDATE")
         {
             // DebugMode is read once, so creating the flag file takes effect only on the next
             // load.
@@ -1131,7 +1131,7 @@ namespace MiroNo.RhinoPlugin
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
                 File.AppendAllText(LogFile,
-                    $"[{DateTime.Now:HH:mm:ss}] UPDATE: {message}{Environment.NewLine}");
+                    $"[{DateTime.Now:HH:mm:ss}] {source}: {message}{Environment.NewLine}");
             }
             catch { }
         }

@@ -66,16 +66,7 @@ public sealed class ViewerPanel : WebView2
     internal void NotifyLiveSyncState(bool on) => Post(new { @event = "liveSync", on });
 
     /// <summary>Appends to the debug log; does nothing unless debug mode is on.</summary>
-    public static void Log(string message)
-    {
-        if (!UpdateService.DebugMode) return;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(PluginPaths.LogFile)!);
-            File.AppendAllText(PluginPaths.LogFile, $"[{DateTime.Now:HH:mm:ss}] PANEL: {message}{Environment.NewLine}");
-        }
-        catch { }
-    }
+    public static void Log(string message) => UpdateService.Log(message, "PANEL");
 
     async Task HandleMessageAsync(string json)
     {
