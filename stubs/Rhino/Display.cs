@@ -7,8 +7,7 @@ namespace Rhino.Display;
 public sealed class RhinoView
 {
     public RhinoViewport ActiveViewport { get; } = new();
-    public int RedrawCount { get; private set; }
-    public void Redraw() => RedrawCount++;
+    public void Redraw() { }
 }
 
 public sealed class RhinoViewport

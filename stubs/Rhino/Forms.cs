@@ -6,10 +6,8 @@ using Microsoft.Web.WebView2.Core;
 
 namespace System.Windows.Forms
 {
-    public class Control : IDisposable
+    public class Control
     {
-        public bool IsDisposed { get; private set; }
-        public virtual void Dispose() => IsDisposed = true;
     }
 
     /// <summary>Ticks on the thread that started it (the host's UI loop), like a WinForms timer.</summary>
@@ -47,20 +45,10 @@ namespace System.Windows.Forms
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public sealed class CoreWebView2Environment
-    {
-    }
-
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         internal CoreWebView2WebMessageReceivedEventArgs(string json) => WebMessageAsJson = json;
         public string WebMessageAsJson { get; }
-
-        public string TryGetWebMessageAsString()
-        {
-            try { return System.Text.Json.JsonSerializer.Deserialize<string>(WebMessageAsJson)!; }
-            catch { throw new ArgumentException("The message posted is not a string."); }
-        }
     }
 
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -74,7 +62,6 @@ namespace Microsoft.Web.WebView2.Core
         internal static readonly List<CoreWebView2> Live = new();
         static readonly HttpClient Http = new();
 
-        public string Source { get; private set; } = "about:blank";
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
 
@@ -82,7 +69,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            Source = uri;
             var context = SynchronizationContext.Current;
             _ = Task.Run(async () =>
             {
@@ -118,16 +104,10 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         public CoreWebView2? CoreWebView2 { get; private set; }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        public Task EnsureCoreWebView2Async()
         {
             CoreWebView2 ??= new CoreWebView2();
             return Task.CompletedTask;
-        }
-
-        public override void Dispose()
-        {
-            if (CoreWebView2 != null) CoreWebView2.Live.Remove(CoreWebView2);
-            base.Dispose();
         }
     }
 }

@@ -48,7 +48,5 @@ namespace Rhino.UI
             Open[panelId] = Activator.CreateInstance(type)!;
             RhinoApp.WriteLine($"[rhino] panel {type.Name} opened");
         }
-
-        internal static IEnumerable<object> OpenPanels => Open.Values;
     }
 }

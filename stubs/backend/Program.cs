@@ -51,7 +51,6 @@ builder.WebHost.UseUrls(baseUrl);
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
 var app = builder.Build();
 app.UseCors();
-app.Lifetime.ApplicationStopping.Register(() => { try { s3.Kill(true); } catch { } });
 app.UseStaticFiles(new StaticFileOptions
 {
     FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(staticDir),
@@ -115,8 +114,8 @@ Post("/ion-upload/create", (email, body) =>
 {
     var id = Interlocked.Increment(ref nextAssetId);
     var coordinates = body["coordinates"]?.AsArray().Select(c => c!.GetValue<double>()).ToArray() ?? Array.Empty<double>();
-    var asset = new Asset(id, email, body["name"]?.GetValue<string>() ?? $"Asset {id}", $"sources/{id}/", coordinates,
-        body["fileSizeBytes"]?.GetValue<long>() ?? 0, body["sourceType"]?.GetValue<string>() ?? "");
+    var asset = new Asset(id, email, body["name"]?.GetValue<string>() ?? $"Asset {id}", $"sources/{id}/",
+        body["fileSizeBytes"]?.GetValue<long>() ?? 0);
     assets[id] = asset;
     Console.WriteLine($"create {id} \"{asset.Name}\" at [{string.Join(",", coordinates)}] declared {asset.DeclaredBytes} bytes");
     return Task.FromResult(Results.Json(new
@@ -324,20 +323,17 @@ Process StartS3rver(string folder, int s3port)
     return process;
 }
 
-Console.CancelKeyPress += (_, _) => { try { s3.Kill(true); } catch { } };
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"backend listening on {baseUrl} (s3rver on {s3Url}, static files from {staticDir})"));
 try { app.Run(); }
 finally { try { s3.Kill(true); } catch { } }
 
-sealed class Asset(long id, string email, string name, string prefix, double[] coordinates, long declaredBytes, string sourceType)
+sealed class Asset(long id, string email, string name, string prefix, long declaredBytes)
 {
     public long Id => id;
     public string Email => email;
     public string Name => name;
     public string Prefix => prefix;
-    public double[] Coordinates => coordinates;
     public long DeclaredBytes => declaredBytes;
-    public string SourceType => sourceType;
     public bool Completed { get; set; }
     public Job? Job { get; set; }
     public string? CloudFrontUrl { get; set; }
