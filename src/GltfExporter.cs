@@ -239,7 +239,13 @@ internal sealed class GltfExporter
         // treated as absent.
         var hasNormals = mesh.Normals.Count == mesh.Vertices.Count;
         var hasUvs = mesh.TextureCoordinates.Count == mesh.Vertices.Count;
-        if (hasUvs) prim.HasUvs = true;
+        // The first mesh with UVs gives the vertices appended before it a (0, 0) pair each, so
+        // the arrays stay in step.
+        if (hasUvs && !prim.HasUvs)
+        {
+            prim.HasUvs = true;
+            prim.Uvs.AddRange(new float[prim.Positions.Count / 3 * 2]);
+        }
 
         if (!hasNormals)
         {
@@ -304,8 +310,7 @@ internal sealed class GltfExporter
             }
 
             // Once any mesh in this primitive has UVs, every later vertex must add a UV pair to
-            // keep the arrays in step. Vertices appended before the flag turned true have no UVs,
-            // and BuildGlb then leaves TEXCOORD_0 out because of its count check.
+            // keep the arrays in step.
             if (prim.HasUvs)
             {
                 if (hasUvs)
@@ -418,8 +423,8 @@ internal sealed class GltfExporter
         if (path is null) return null;
 
         // Paths are compared without regard to case, so one file referenced with different casing
-        // is embedded once.
-        if (_textureIndex.TryGetValue(path, out var existing)) return existing;
+        // is embedded once. A cached -1 marks a file that could not be read.
+        if (_textureIndex.TryGetValue(path, out var existing)) return existing >= 0 ? existing : null;
 
         byte[] data;
         string mimeType;

@@ -137,6 +137,11 @@ public class ExportTests
         var marker = Floats(glb, prims[3].GetProperty("attributes").GetProperty("POSITION").GetInt32());
         Assert.Equal(new[] { 0.0, 0, -5, 0, 0, -6, 0, 1, -5 }, marker.Select(f => Math.Round(f, 5)));
         Assert.Equal(new[] { 1.0, 0, 0 }, exporter.BasePointM);
+
+        // Without wood.png both wood materials keep their flat colour and point at no texture.
+        new GltfExporter().Export(Open(Scene), path, new HashSet<long>());
+        Assert.DoesNotContain(Read(path).Json.GetProperty("materials").EnumerateArray(),
+            m => m.GetProperty("pbrMetallicRoughness").TryGetProperty("baseColorTexture", out _));
     }
 
     [Fact]
