@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace MiroNo.RhinoPlugin;
 
@@ -55,6 +56,9 @@ public static class AssetStore
     {
         public Dictionary<string, List<AssetRecord>> Projects { get; set; } = new();
         public Dictionary<string, PendingLocation> PendingLocations { get; set; } = new();
+
+        /// <summary>Set when the file exists but could not be read; such a Db is never saved over it.</summary>
+        [JsonIgnore] public bool Unreadable { get; init; }
     }
 
     /// <summary>
@@ -183,8 +187,9 @@ public static class AssetStore
     }
 
     /// <summary>
-    /// A missing, unreadable or malformed file gives an empty Db, so the next Save overwrites it
-    /// and earlier history is lost.
+    /// A missing or malformed file gives an empty Db, so the next Save overwrites it. A file that
+    /// is there but can't be read (locked by another process) gives an empty Db that Save skips,
+    /// so its history is kept.
     /// </summary>
     private static Db Load()
     {
@@ -192,19 +197,23 @@ public static class AssetStore
         {
             if (File.Exists(FilePath)) return JsonSerializer.Deserialize<Db>(File.ReadAllText(FilePath)) ?? new Db();
         }
+        catch (IOException) { return new Db { Unreadable = true }; }
         catch { }
         return new Db();
     }
 
     /// <summary>
-    /// Write failures are swallowed; callers cannot tell whether the change reached disk.
+    /// Write failures are swallowed; callers cannot tell whether the change reached disk. The file
+    /// is written beside its place and then moved over it, so a reader never sees it half written.
     /// </summary>
     private static void Save(Db db)
     {
+        if (db.Unreadable) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(db, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(db, new JsonSerializerOptions { WriteIndented = true }));
+            File.Move(FilePath + ".tmp", FilePath, true);
         }
         catch { }
     }
