@@ -89,6 +89,7 @@ namespace MiroNo.RhinoPlugin
         private static string _installMessage;
         private static CancellationTokenSource _installCts;
         private static Process _installHelper;
+        private static Task _installTask;
 
         // ------------------------------------------------------------------ paths
         private static string AppDataDir { get { return PluginPaths.AppDataDir; } }
@@ -387,9 +388,10 @@ namespace MiroNo.RhinoPlugin
             lock (Gate)
             {
                 // Only one install runs at a time. A repeated request returns the current status
-                // instead of starting a second download.
+                // instead of starting a second download, also while a cancelled run is still ending.
                 if (_installState == "downloading" || _installState == "verifying"
-                    || _installState == "installing" || _installState == "scheduled")
+                    || _installState == "installing" || _installState == "scheduled"
+                    || (_installTask != null && !_installTask.IsCompleted))
                     return BuildStatus();
 
                 info = _manifestJson == null ? null : ReadManifest(_manifestJson, Channel);
@@ -417,7 +419,7 @@ namespace MiroNo.RhinoPlugin
 
             // Not awaited. RunInstallAsync catches its own exceptions and reports through
             // SetInstall, so the page gets status right away.
-            Task.Run(() => RunInstallAsync(info, version, token));
+            _installTask = Task.Run(() => RunInstallAsync(info, version, token));
             return BuildStatus();
         }
 
