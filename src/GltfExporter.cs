@@ -184,14 +184,14 @@ internal sealed class GltfExporter
         if (!_primitives.TryGetValue(materialIndex, out var prim))
             _primitives[materialIndex] = prim = new Primitive();
 
-        var any2 = false;
+        var anyMesh = false;
         foreach (var mesh in meshes)
         {
             if (mesh is null || mesh.Vertices.Count == 0) continue;
             AppendMesh(mesh, parent, scale, prim);
-            any2 = true;
+            anyMesh = true;
         }
-        return any2;
+        return anyMesh;
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ internal sealed class GltfExporter
         }
     }
 
-    private static unsafe void AppendTriangle(Mesh mesh, Transform xform, double scale, Primitive prim,
+    private static void AppendTriangle(Mesh mesh, Transform xform, double scale, Primitive prim,
         bool hasNormals, bool hasUvs, int a, int b, int c)
     {
         Span<int> indices = stackalloc[] { a, b, c };
@@ -293,14 +293,14 @@ internal sealed class GltfExporter
             if (hasNormals)
             {
                 var n = mesh.Normals[idx];
-                var nn = new Vector3d(n.X, n.Y, n.Z);
-                nn.Transform(xform);
+                var normal = new Vector3d(n.X, n.Y, n.Z);
+                normal.Transform(xform);
                 // A normal that collapses to zero length after the transform falls back to Rhino
                 // up, (0, 0, 1). After the axis swap that is written as (0, 1, 0).
-                if (!nn.Unitize()) nn = new Vector3d(0, 0, 1);
-                prim.Normals.Add((float)nn.X);
-                prim.Normals.Add((float)nn.Z);
-                prim.Normals.Add((float)(-nn.Y));
+                if (!normal.Unitize()) normal = new Vector3d(0, 0, 1);
+                prim.Normals.Add((float)normal.X);
+                prim.Normals.Add((float)normal.Z);
+                prim.Normals.Add((float)(-normal.Y));
             }
             else
             {
@@ -449,10 +449,10 @@ internal sealed class GltfExporter
         }
 
         // Image views get no target because they are not vertex or index data.
-        var viewOffset = AddBufferView(data, null);
+        var viewIndex = AddBufferView(data, null);
         _images.Add(new Dictionary<string, object?>
         {
-            ["bufferView"] = viewOffset,
+            ["bufferView"] = viewIndex,
             ["mimeType"] = mimeType,
             ["name"] = Path.GetFileName(path),
         });
@@ -554,8 +554,8 @@ internal sealed class GltfExporter
         });
         // GLTF 2.0: the JSON chunk must be space-padded and the binary chunk zero-padded to
         // 4-byte boundaries.
-        var jsonPadded = Pad(json, (byte)0x20);
-        var binaryPadded = Pad(_binary.ToArray(), (byte)0x00);
+        var jsonPadded = Pad(json, 0x20);
+        var binaryPadded = Pad(_binary.ToArray(), 0x00);
 
         // The total length is the 12-byte header plus an 8-byte header for each chunk plus the
         // padded chunk lengths. For example, 1001 bytes of JSON padded to 1004 and 4000 bytes of
@@ -596,13 +596,13 @@ internal sealed class GltfExporter
     {
         var bytes = new byte[values.Count * 4];
         System.Buffer.BlockCopy(values.ToArray(), 0, bytes, 0, bytes.Length);
-        var viewOffset = AddBufferView(bytes, TargetArrayBuffer);
+        var viewIndex = AddBufferView(bytes, TargetArrayBuffer);
         // For example, 12 floats with 3 components each make 4 elements.
         var count = values.Count / componentsPerElement;
 
         var accessor = new Dictionary<string, object?>
         {
-            ["bufferView"] = viewOffset,
+            ["bufferView"] = viewIndex,
             ["componentType"] = ComponentFloat,
             ["count"] = count,
             ["type"] = type,
@@ -636,11 +636,11 @@ internal sealed class GltfExporter
     {
         var bytes = new byte[indices.Count * 4];
         System.Buffer.BlockCopy(indices.ToArray(), 0, bytes, 0, bytes.Length);
-        var viewOffset = AddBufferView(bytes, TargetElementArrayBuffer);
+        var viewIndex = AddBufferView(bytes, TargetElementArrayBuffer);
 
         _accessors.Add(new Dictionary<string, object?>
         {
-            ["bufferView"] = viewOffset,
+            ["bufferView"] = viewIndex,
             ["componentType"] = ComponentUInt,
             ["count"] = indices.Count,
             ["type"] = "SCALAR",
