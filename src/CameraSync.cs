@@ -14,7 +14,7 @@ namespace MiroNo.RhinoPlugin;
 internal static class CameraSync
 {
     static System.Windows.Forms.Timer? _liveTimer;
-    static double[]? _lastEye;
+    static double[]? _lastEyeAndDir;
 
     public static bool IsLive => _liveTimer != null;
 
@@ -44,7 +44,7 @@ internal static class CameraSync
         if (panel == null) return "Open the MiroNo panel first.";
         if (doc == null) return "Open a Rhino document first.";
 
-        _lastEye = null;
+        _lastEyeAndDir = null;
         // A Forms timer ticks on the UI thread, where Rhino's viewport and the panel can be
         // touched without marshalling.
         _liveTimer = new System.Windows.Forms.Timer { Interval = 200 };
@@ -61,7 +61,7 @@ internal static class CameraSync
         _liveTimer?.Stop();
         _liveTimer?.Dispose();
         _liveTimer = null;
-        _lastEye = null;
+        _lastEyeAndDir = null;
     }
 
     static void LiveTick(ViewerPanel panel)
@@ -76,17 +76,17 @@ internal static class CameraSync
                 return;
             // Sends are skipped while the eye and direction stay within tolerance; a change only
             // in up vector or FOV is not resent until the eye or direction moves.
-            if (_lastEye != null &&
-                Math.Abs(_lastEye[0] - eyeRel[0]) < 1e-6 &&
-                Math.Abs(_lastEye[1] - eyeRel[1]) < 1e-6 &&
-                Math.Abs(_lastEye[2] - eyeRel[2]) < 1e-6 &&
-                Math.Abs(_lastEye[3] - dir[0]) < 1e-9 &&
-                Math.Abs(_lastEye[4] - dir[1]) < 1e-9 &&
-                Math.Abs(_lastEye[5] - dir[2]) < 1e-9)
+            if (_lastEyeAndDir != null &&
+                Math.Abs(_lastEyeAndDir[0] - eyeRel[0]) < 1e-6 &&
+                Math.Abs(_lastEyeAndDir[1] - eyeRel[1]) < 1e-6 &&
+                Math.Abs(_lastEyeAndDir[2] - eyeRel[2]) < 1e-6 &&
+                Math.Abs(_lastEyeAndDir[3] - dir[0]) < 1e-9 &&
+                Math.Abs(_lastEyeAndDir[4] - dir[1]) < 1e-9 &&
+                Math.Abs(_lastEyeAndDir[5] - dir[2]) < 1e-9)
             {
                 return;
             }
-            _lastEye = [eyeRel[0], eyeRel[1], eyeRel[2], dir[0], dir[1], dir[2]];
+            _lastEyeAndDir = [eyeRel[0], eyeRel[1], eyeRel[2], dir[0], dir[1], dir[2]];
             panel.SyncCameraAsync(eyeRel, dir, up, fovY, ortho, persp);
         }
         catch { }
@@ -115,7 +115,7 @@ internal static class CameraSync
         {
             // The half vertical angle is doubled to the full FOV in radians; if the call fails,
             // fovY stays 0.
-            if (vp.GetCameraAngle(out _, out var csV, out _) && csV > 0) fovY = 2.0 * csV;
+            if (vp.GetCameraAngle(out _, out var halfVerticalAngle, out _) && halfVerticalAngle > 0) fovY = 2.0 * halfVerticalAngle;
         }
         else
         {
