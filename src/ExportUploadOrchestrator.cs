@@ -111,8 +111,7 @@ public sealed class ExportUploadOrchestrator
             var publishedUrl = await BackendClient.WaitForPublishedModelUrlAsync(assetId);
 
             if (publishedUrl == null)
-                throw new InvalidOperationException(
-                    "Already published, so it was not cancelled. Delete it in Model Manager if you don't want it.", ex);
+                throw new InvalidOperationException(BackendClient.AlreadyPublishedMessage, ex);
 
             cloudFrontUrl = publishedUrl;
             // Holds the original failure so it can become the inner exception once the model has
@@ -194,8 +193,7 @@ public sealed class AlreadyPublishedException : Exception
     public AssetRecord Record { get; }
 
     public AlreadyPublishedException(AssetRecord record, Exception inner)
-        : base("Already published before the cancel arrived, so it was not cancelled. It is now the staged model: " +
-               "Place Staged Model shows it, or delete it in Model Manager.", inner)
+        : base(BackendClient.StagedAfterCancelMessage, inner)
     {
         // The caller reads this to finish its work with the registered model.
         Record = record;
