@@ -275,11 +275,11 @@ public static class BackendClient
     }
 
     // POST /addin/project/get — the project for this key, created on first use.
-    public static async Task<JsonElement> GetOrCreateProjectAsync(string revitKey, string projectName, CancellationToken ct)
+    public static async Task<JsonElement> GetOrCreateProjectAsync(string projectKey, string projectName, CancellationToken ct)
     {
         using var doc = await SendAsync(HttpMethod.Post, "/addin/project/get", new
         {
-            revitKey,
+            revitKey = projectKey,
             projectName,
         }, ct);
         if (!doc.RootElement.TryGetProperty("project", out var project))
