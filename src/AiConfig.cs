@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-
 namespace MiroNo.RhinoPlugin;
 
 /// <summary>
